@@ -113,7 +113,7 @@ namespace WindowsFormsApplication1
                 string __viewstate = FormValue(RespPage, "__VIEWSTATE");
                 string __viewstategenerator = FormValue(RespPage, "__VIEWSTATEGENERATOR");
 
-                dynamic WELSATROCmd = Activator.CreateInstance(Type.GetTypeFromProgID("welsatroOnlineExplorer.welsatroPOECMD"));
+                dynamic WELSATROCmd = Microsoft.VisualBasic.Interaction.CreateObject("welsatroOnlineExplorer.welsatroPOECMD");
                 cid = WELSATROCmd.ComputerID(salt);
                 cname = WELSATROCmd.ComputerName();
                 version = WELSATROCmd.Version();

@@ -1,0 +1,88 @@
+using System;
+using System.Net;
+using System.Windows.Forms;
+using PortalStandIn;
+using WindowsFormsApplication1;
+using Xunit;
+
+namespace POELauncher.Tests
+{
+    // Each test starts Form1 as Program does, signing in to the portal stand-in through the proxy setting.
+    // Form1 leaves its sign-in response open, which holds a connection to the proxy: each test has a port of its own.
+    public class Form1Tests : IDisposable
+    {
+        private const int ClosedPort = 18089;
+        private static int port = ClosedPort;
+        private Portal portal;
+
+        private Form1 Start(string[] args, params string[] modules)
+        {
+            port += 1;
+            portal = new Portal(port, modules);
+            portal.Start();
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+            return Shown(new Form1(args));
+        }
+
+        private static Form1 Shown(Form1 form)
+        {
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        private static Button Button(Form form, string name)
+        {
+            return (Button)form.Controls[name];
+        }
+
+        public void Dispose()
+        {
+            if (portal != null)
+            {
+                portal.Stop();
+            }
+        }
+
+        [Fact]
+        public void BothModulesShowBothButtonsAtTheirPlaces()
+        {
+            using (Form1 form = Start(new string[0]))
+            {
+                Button pm = Button(form, "btnProductManager");
+                Button pp = Button(form, "btnPowerPublish");
+
+                Assert.True(pm.Visible);
+                Assert.True(pp.Visible);
+                Assert.Equal(pm.Top, pp.Top);
+                Assert.True(pm.Right < pp.Left);
+            }
+        }
+
+        [Fact]
+        public void OnlyPowerPublishIsCentred()
+        {
+            using (Form1 form = Start(new[] { "modules" }, "powerpublish"))
+            {
+                Button pp = Button(form, "btnPowerPublish");
+
+                Assert.False(Button(form, "btnProductManager").Visible);
+                Assert.True(pp.Visible);
+                Assert.Equal((form.ClientSize.Width - pp.Width) / 2, pp.Left);
+                Assert.Equal((form.ClientSize.Height - pp.Height) / 2, pp.Top);
+            }
+        }
+
+        [Fact]
+        public void UnreachablePortalShowsNoButton()
+        {
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ClosedPort);
+
+            using (Form1 form = Shown(new Form1(new string[0])))
+            {
+                Assert.False(Button(form, "btnProductManager").Visible);
+                Assert.False(Button(form, "btnPowerPublish").Visible);
+            }
+        }
+    }
+}

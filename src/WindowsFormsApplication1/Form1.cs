@@ -137,7 +137,7 @@ namespace WindowsFormsApplication1
                 string final_url = FinalURL;
                 Process POEApp = new Process();
                 POEApp.StartInfo.UseShellExecute = true;
-                POEApp.StartInfo.FileName = final_url;
+                SetBrowserAddress(POEApp.StartInfo, final_url);
                 POEApp.Start();
             }
         }
@@ -256,7 +256,7 @@ namespace WindowsFormsApplication1
                 string pmweb_link = "http://www.portal-host.example/pmweb/pmweb.aspx?" + session;
                 Process PMWebApp = new Process();
                 PMWebApp.StartInfo.UseShellExecute = true;
-                PMWebApp.StartInfo.FileName = pmweb_link;
+                SetBrowserAddress(PMWebApp.StartInfo, pmweb_link);
                 PMWebApp.Start();
             }
         }
@@ -272,9 +272,23 @@ namespace WindowsFormsApplication1
                 {
                     Process PPAppHtml = new Process();
                     PPAppHtml.StartInfo.UseShellExecute = true;
-                    PPAppHtml.StartInfo.FileName = final_url;
+                    SetBrowserAddress(PPAppHtml.StartInfo, final_url);
                     PPAppHtml.Start();
                 }
+            }
+        }
+
+        // Mono does not shell-execute an address on Unix: hand it to xdg-open there
+        private static void SetBrowserAddress(ProcessStartInfo StartInfo, string url)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                StartInfo.FileName = "xdg-open";
+                StartInfo.Arguments = url;
+            }
+            else
+            {
+                StartInfo.FileName = url;
             }
         }
 

@@ -94,7 +94,8 @@ namespace PortalStandIn
                     + Hidden("__VIEWSTATE", viewstate) + Hidden("__VIEWSTATEGENERATOR", "C2EE9ABB") + "</form>";
             }
 
-            if (path == "/portal/" && sessions.ContainsKey(sid))
+            bool live = sessions.ContainsKey(sid);
+            if (path == "/portal/" && live)
             {
                 StringBuilder frames = new StringBuilder("<frameset>");
                 foreach (string module in modules)
@@ -104,9 +105,15 @@ namespace PortalStandIn
                 return frames + "</frameset>";
             }
 
-            if (path == "/portal/")
+            if (path == "/portal/powerpublish.aspx" && live && Array.IndexOf(modules, "powerpublish") >= 0)
             {
-                return "<p>Not signed in.</p>";
+                string publish = HttpUtility.UrlEncode("http://publish.portal-host.example/poe/publish.aspx?sid=" + sid);
+                return "<a id=\"hlnkPowerPublish\" href=\"command:shellexecopen(http://publish.portal-host.example/poe/?url=" + publish + ")\">PowerPublish</a>";
+            }
+
+            if (path == "/portal/" || path == "/portal/powerpublish.aspx")
+            {
+                return "<p>Not signed in, or the module is not granted.</p>";
             }
 
             response.StatusCode = 404;

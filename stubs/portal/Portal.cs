@@ -1,5 +1,5 @@
-// Stand-in for the portal web server (www.portal-host.example). It listens on 127.0.0.1:PORT and is reached as the
-// HTTP proxy (http_proxy=http://127.0.0.1:PORT), so requests arrive with the portal's own host and path.
+// Stand-in for the portal web server (www.portal-host.example). It listens on PORT and is reached on this machine as
+// the HTTP proxy (http_proxy=http://127.0.0.1:PORT), so requests arrive with the portal's own host and path.
 // It signs in a computer and grants the modules chosen when it starts: pmweb, powerpublish (both by default).
 using System;
 using System.Collections.Concurrent;

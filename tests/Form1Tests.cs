@@ -12,7 +12,7 @@ namespace POELauncher.Tests
 {
     // Each test starts Form1 as Program does, signing in to the portal stand-in through the proxy setting;
     // the browser stand-in records what is opened in the file BROWSER_LOG names.
-    // Form1 leaves its sign-in response open, which holds a connection to the proxy: each test has a port of its own.
+    // Each test has a stand-in on a port of its own.
     public class Form1Tests : IDisposable
     {
         private const int ClosedPort = 18089;

@@ -196,8 +196,14 @@ namespace WindowsFormsApplication1
 
             // No automatic decompression because content is ASCII anyway
 
-            HttpWebResponse objResp1 = (HttpWebResponse)objWebReq.GetResponse();
-            string strPage1 = new StreamReader(objResp1.GetResponseStream()).ReadToEnd();
+            string strPage1;
+            using (HttpWebResponse objResp1 = (HttpWebResponse)objWebReq.GetResponse())
+            {
+                using (StreamReader objReader = new StreamReader(objResp1.GetResponseStream()))
+                {
+                    strPage1 = objReader.ReadToEnd();
+                }
+            }
 
             FinalURL = RedirectURL(strPage1);
 

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Windows.Forms;
@@ -27,11 +29,16 @@ namespace POELauncher.Tests
 
         private Form1 Start(string[] args, params string[] modules)
         {
+            StartPortal(modules);
+            return Shown(new Form1(args));
+        }
+
+        private void StartPortal(params string[] modules)
+        {
             port += 1;
             portal = new Portal(port, modules);
             portal.Start();
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
-            return Shown(new Form1(args));
         }
 
         private static Form1 Shown(Form1 form)
@@ -39,6 +46,39 @@ namespace POELauncher.Tests
             form.Show();
             Application.DoEvents();
             return form;
+        }
+
+        // Starts Form1 as Shown does, closing each message box it shows; their captions go to messages
+        private static Form1 ShownClosingMessages(string[] args, List<string> messages)
+        {
+            using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                closer.Tick += delegate
+                {
+                    foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (!(open is Form1))
+                        {
+                            messages.Add(open.Text);
+                            open.Close();
+                        }
+                    }
+                };
+                closer.Start();
+                return Shown(new Form1(args));
+            }
+        }
+
+        private static void AssertNoButtonButAnError()
+        {
+            List<string> messages = new List<string>();
+
+            using (Form1 form = ShownClosingMessages(new string[0], messages))
+            {
+                Assert.False(Button(form, "btnProductManager").Visible);
+                Assert.False(Button(form, "btnPowerPublish").Visible);
+                Assert.Equal(form.Text, Assert.Single(messages));
+            }
         }
 
         private static Button Button(Form form, string name)
@@ -96,15 +136,18 @@ namespace POELauncher.Tests
         }
 
         [Fact]
-        public void UnreachablePortalShowsNoButton()
+        public void UnreachablePortalShowsNoButtonButAnError()
         {
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ClosedPort);
+            AssertNoButtonButAnError();
+        }
 
-            using (Form1 form = Shown(new Form1(new string[0])))
-            {
-                Assert.False(Button(form, "btnProductManager").Visible);
-                Assert.False(Button(form, "btnPowerPublish").Visible);
-            }
+        [Fact]
+        public void UnreachablePortalPageShowsNoButtonButAnError()
+        {
+            StartPortal();
+            WebRequest.DefaultWebProxy = new SignInOnlyProxy(port);
+            AssertNoButtonButAnError();
         }
 
         [Fact]
@@ -144,10 +187,34 @@ namespace POELauncher.Tests
         {
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ClosedPort);
 
-            using (Form1 form = Shown(new Form1(new[] { "PORTAL" })))
+            using (Form1 form = ShownClosingMessages(new[] { "PORTAL" }, new List<string>()))
             {
                 Assert.True(form.IsDisposed);
                 Assert.Empty(Opened());
+            }
+        }
+
+        // Sends the sign-in to the portal stand-in and every other request to the closed port
+        private class SignInOnlyProxy : IWebProxy
+        {
+            private readonly int portalPort;
+
+            public SignInOnlyProxy(int portalPort)
+            {
+                this.portalPort = portalPort;
+            }
+
+            public ICredentials Credentials { get; set; }
+
+            public Uri GetProxy(Uri destination)
+            {
+                int proxyPort = destination.AbsolutePath.StartsWith("/authserver/") ? portalPort : ClosedPort;
+                return new Uri("http://127.0.0.1:" + proxyPort);
+            }
+
+            public bool IsBypassed(Uri host)
+            {
+                return false;
             }
         }
     }

@@ -48,15 +48,22 @@ namespace WindowsFormsApplication1
                 HttpWebRequest WebReq = (HttpWebRequest)WebRequest.Create(PortalURL);
                 WebReq.AutomaticDecompression = DecompressionMethods.GZip; // response is compressed
 
-                using (HttpWebResponse WebResp = (HttpWebResponse)WebReq.GetResponse())
+                try
                 {
-                    using (Stream objStream = WebResp.GetResponseStream())
+                    using (HttpWebResponse WebResp = (HttpWebResponse)WebReq.GetResponse())
                     {
-                        using (StreamReader objReader = new StreamReader(objStream))
+                        using (Stream objStream = WebResp.GetResponseStream())
                         {
-                            PortalPage = objReader.ReadToEnd();
+                            using (StreamReader objReader = new StreamReader(objStream))
+                            {
+                                PortalPage = objReader.ReadToEnd();
+                            }
                         }
                     }
+                }
+                catch (WebException ex)
+                {
+                    MessageBox.Show(ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
 
                 if (PortalPage.Contains("<frame frameborder=\"0\" name=\"_pmweb\""))
@@ -123,8 +130,9 @@ namespace WindowsFormsApplication1
                 FinalURL = PostInitialPage(URL, lsi, aid, cid, cname, version, osversion, ieversion, __viewstate, __viewstategenerator);
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             return FinalURL;

@@ -111,8 +111,7 @@ namespace WindowsFormsApplication1
             FinalURL = "";
             try
             {
-                string RespPage = "";
-                RespPage = GetInitialPage(out URL);  // URL is out variable
+                string RespPage = GetInitialPage(out URL);  // URL is out variable
 
                 lsi = FormValue(RespPage, "lsi");
                 string salt = FormValue(RespPage, "salt");
@@ -142,10 +141,9 @@ namespace WindowsFormsApplication1
         {
             if (FinalURL != null && FinalURL.Length > 0 && IsWebUrl(FinalURL))
             {
-                string final_url = FinalURL;
                 Process POEApp = new Process();
                 POEApp.StartInfo.UseShellExecute = true;
-                SetBrowserAddress(POEApp.StartInfo, final_url);
+                SetBrowserAddress(POEApp.StartInfo, FinalURL);
                 POEApp.Start();
             }
         }
@@ -176,8 +174,6 @@ namespace WindowsFormsApplication1
             string version, string osversion, string ieversion,
             string __viewstate, string __viewstategenerator)
         {
-            string FinalURL;
-
             HttpWebRequest objWebReq = (HttpWebRequest)WebRequest.Create(URL);
             objWebReq.AllowAutoRedirect = false;
 
@@ -213,9 +209,7 @@ namespace WindowsFormsApplication1
                 }
             }
 
-            FinalURL = RedirectURL(strPage1);
-
-            return FinalURL;
+            return RedirectURL(strPage1);
         }
 
         private string RedirectURL(string Content)
@@ -280,13 +274,12 @@ namespace WindowsFormsApplication1
             if (session != null && session.Length > 0)
             {
                 string powerpublish_link = GetPowerPublishLink("http://www.portal-host.example/portal/powerpublish.aspx?" + session);
-                string final_url = powerpublish_link;
 
-                if (IsWebUrl(final_url))
+                if (IsWebUrl(powerpublish_link))
                 {
                     Process PPAppHtml = new Process();
                     PPAppHtml.StartInfo.UseShellExecute = true;
-                    SetBrowserAddress(PPAppHtml.StartInfo, final_url);
+                    SetBrowserAddress(PPAppHtml.StartInfo, powerpublish_link);
                     PPAppHtml.Start();
                 }
             }

@@ -200,16 +200,16 @@ namespace WindowsFormsApplication1
 
             // No automatic decompression because content is ASCII anyway
 
-            string strPage1;
-            using (HttpWebResponse objResp1 = (HttpWebResponse)objWebReq.GetResponse())
+            string strPage;
+            using (HttpWebResponse objResp = (HttpWebResponse)objWebReq.GetResponse())
             {
-                using (StreamReader objReader = new StreamReader(objResp1.GetResponseStream()))
+                using (StreamReader objReader = new StreamReader(objResp.GetResponseStream()))
                 {
-                    strPage1 = objReader.ReadToEnd();
+                    strPage = objReader.ReadToEnd();
                 }
             }
 
-            return RedirectURL(strPage1);
+            return RedirectURL(strPage);
         }
 
         private string RedirectURL(string Content)
